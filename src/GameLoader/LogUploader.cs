@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
 using Init.Update;
+using GameLoader.IO;
 
 namespace GameLoader
 {

@@ -4,6 +4,7 @@ namespace Init.Update
     using System.IO;
     using System.Net;
     using System.Text;
+    using GameLoader.IO;
     using UnityEngine;
     using UnityEngine.Networking;
 

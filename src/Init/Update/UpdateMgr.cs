@@ -3,8 +3,6 @@ using GameLoader;
 using GameLoader.IO;
 using XMLParser;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 using System.Collections;
 using System.IO;
 using Default;
