@@ -46,7 +46,7 @@ namespace Cdn
                 }
                 using (HttpListenerResponse response = context.Response)
                 {
-                    byte[] body = context.Request.HttpMethod == "POST" ? Report(context.Request, response) : File(context.Request.Url.AbsolutePath, context.Request.RawUrl, response);
+                    byte[] body = context.Request.HttpMethod == "POST" ? Report(context.Request, response) : GetFile(context.Request.Url.AbsolutePath, context.Request.RawUrl, response);
                     response.OutputStream.Write(body, 0, body.Length);
                 }
             }
@@ -54,20 +54,20 @@ namespace Cdn
 
         // Query strings are ignored; a path whose file is missing is served without its first segment, the random
         // segment that the launcher puts in and the real CDN drops.
-        byte[] File(string path, string rawUrl, HttpListenerResponse response)
+        byte[] GetFile(string path, string rawUrl, HttpListenerResponse response)
         {
             path = Uri.UnescapeDataString(path);
             string file = Path.Combine(folder, path.TrimStart('/'));
             int slash = path.IndexOf('/', 1);
-            if (!System.IO.File.Exists(file) && slash > 0)
+            if (!File.Exists(file) && slash > 0)
             {
                 file = Path.Combine(folder, path.Substring(slash + 1));
             }
-            bool found = System.IO.File.Exists(file);
+            bool found = File.Exists(file);
             requests.Enqueue(rawUrl);
             Console.WriteLine("GET {0} {1}", rawUrl, found ? 200 : 404);
             response.StatusCode = found ? 200 : 404;
-            return found ? System.IO.File.ReadAllBytes(file) : Encoding.UTF8.GetBytes("not found");
+            return found ? File.ReadAllBytes(file) : Encoding.UTF8.GetBytes("not found");
         }
 
         // A bug report counts when verify is the MD5 of serverId + force + time + key.

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using Default;
 using GameLoader;
 using GameLoader.IO;
@@ -35,7 +34,7 @@ namespace Init.Update
         {
             langUrl = Application.persistentDataPath + "/RuntimeResource/Config/language.txt";
             string content = File.Exists(langUrl) ? File.ReadAllText(langUrl) : Resources.Load("language").ToString();
-            langList = content.Split('\n').Select(line => line.Substring(line.IndexOf(":") + 1).Replace("\\n", "\n")).ToArray();
+            UpdateMgr.SetLangList(content);
             systemLanguageContentMD5 = FileUtils.CreateMD5(content);
             confirmBox = new DefaultConfirmBox();
             progressBar = new DefaultProgressBar();

@@ -392,17 +392,23 @@ namespace Init.Update
             DownloadCdnResources(url, OnLangUrlLoaded, null);
         }
 
+        // 多语言列表：每行 "key:text"
+        public static void SetLangList(string content)
+        {
+            string[] langList = content.Split('\n');
+            Driver.langList = new string[langList.Length];
+            for (int i = 0; i < langList.Length; i++)
+            {
+                int startIndex = langList[i].IndexOf(":");
+                Driver.langList[i] = langList[i].Substring(startIndex + 1, langList[i].Length - startIndex - 1).Replace("\\n", "\n");
+            }
+        }
+
         private void OnLangUrlLoaded(string url, string content, string errorMsg)
         {
             if (!string.IsNullOrEmpty(content))
             {
-                string[] langList = content.Split('\n');
-                Driver.langList = new string[langList.Length];
-                for (int i = 0; i < langList.Length; i++)
-                {
-                    int startIndex = langList[i].IndexOf(":");
-                    Driver.langList[i] = langList[i].Substring(startIndex + 1, langList[i].Length - startIndex - 1).Replace("\\n", "\n");
-                }
+                SetLangList(content);
             }
             if (File.Exists(Driver.langUrl))
             {
