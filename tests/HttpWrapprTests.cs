@@ -75,6 +75,9 @@ public class HttpWrapprTests
             string file = Path.Combine(s.Cdn, "bundle.ab");
             Texture2D texture = s.Wait<Texture2D>(done => HttpWrappr.instance.LoadWwwTexture2DInLocal(file, (p, t) => done(t)));
             Assert.Equal("icon", texture.name);
+            Assert.Equal("icon", s.Wait<Texture2D>(done => HttpWrappr.instance.LoadWwwTexture2DInLocal(file, (p, t) => done(t))).name);
+            File.WriteAllText(file + ".txt", "no bundle");
+            Assert.Null(s.Wait<Texture2D>(done => HttpWrappr.instance.LoadWwwTexture2DInLocal(file + ".txt", (p, t) => done(t))));
 
             string[] missing = s.Wait<string[]>(done => HttpWrappr.instance.LoadWwwTexture2DInLocal(file + ".missing", (p, t) => done(new[] { p, t == null ? null : "texture" })));
             Assert.Equal(new[] { "file://" + file + ".missing", null }, missing);

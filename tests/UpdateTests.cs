@@ -90,6 +90,25 @@ public class UpdateTests
         }
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void LanguageListMissingOnTheCdn_KeepsTheSavedList_AndTheUpdateGoesOn(bool openCDNBak)
+    {
+        using (Scenario s = new Scenario())
+        {
+            string saved = File.ReadAllText(Path.Combine(System.AppContext.BaseDirectory, "Resources/language.txt")).Replace("updates", "saved");
+            s.Write("../data/RuntimeResource/Config/language.txt", saved);
+            File.Delete(Path.Combine(s.Cdn, "language.txt"));
+            Driver.openCDNBak = openCDNBak;
+            s.Start();
+            s.Run();
+            Driver.openCDNBak = true;
+            Assert.Equal(saved, File.ReadAllText(Driver.langUrl));
+            Assert.True(File.Exists(s.GameLoader));
+        }
+    }
+
     [Fact]
     public void ProgramVersionNode_SendsTheLauncherToItsCommonFile()
     {

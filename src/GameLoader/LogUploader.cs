@@ -74,6 +74,7 @@ namespace GameLoader
             {
                 Debug.Log("upload log:" + w.text);
             }
+            w.Dispose();
         }
 
         public byte[] GetUploadNumber()

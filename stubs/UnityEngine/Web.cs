@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -125,14 +126,22 @@ namespace UnityEngine
                 return bundle;
             }
         }
+
+        // Nothing native to release here.
+        public void Dispose()
+        {
+        }
     }
 
     public class AssetBundle : Object
     {
         readonly List<string> names = new List<string>();
         readonly List<Object> assets = new List<Object>();
+        // Entry names of the bundles loaded and not yet unloaded.
+        static readonly List<string> loaded = new List<string>();
 
-        // Null for bytes that are no bundle. Entries ending in .png or .jpg are textures, any other a TextAsset.
+        // Null for bytes that are no bundle, or whose entries are in a bundle still loaded. Entries ending in .png
+        // or .jpg are textures, any other a TextAsset.
         internal static AssetBundle Read(byte[] bytes)
         {
             try
@@ -157,6 +166,11 @@ namespace UnityEngine
                         bundle.names.Add(entry.FullName);
                         bundle.assets.Add(asset);
                     }
+                    if (bundle.names.Any(loaded.Contains))
+                    {
+                        return null;
+                    }
+                    loaded.AddRange(bundle.names);
                     return bundle;
                 }
             }
@@ -189,6 +203,7 @@ namespace UnityEngine
 
         public void Unload(bool unloadAllLoadedObjects)
         {
+            loaded.RemoveAll(names.Contains);
             names.Clear();
             assets.Clear();
         }

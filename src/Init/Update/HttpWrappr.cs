@@ -155,8 +155,8 @@ namespace Init.Update
                         TextAsset textAsset = this.GetTextAsset(www.assetBundle);
                         if (callback != null)
                         {
-                            // A bundle without any TextAsset makes textAsset null and throws here,
-                            // so the callback then receives nulls from the catch.
+                            // A bundle without any TextAsset makes textAsset null and throws here, so
+                            // the callback then receives nulls from the catch, which unloads the bundle.
                             callback(filePath, textAsset.bytes, www.bytes);
                         }
                         // Unload(false) frees the bundle but keeps loaded assets alive, so the
@@ -185,6 +185,10 @@ namespace Init.Update
             catch (Exception exception)
             {
                 GameLoader.DriverLogger.Error(string.Format("文件:{0} LoadBytes [Fail],reason:{1}", filePath, exception.Message), true);
+                if (www != null && www.assetBundle)
+                {
+                    www.assetBundle.Unload(false);
+                }
                 if (callback != null)
                 {
                     callback(filePath, null, null);
@@ -248,6 +252,10 @@ namespace Init.Update
             catch (Exception exception)
             {
                 GameLoader.DriverLogger.Error(string.Format("Exception: 文件:{0} LoadBytes1 [Fail],reason:{1}", filePath, exception.Message), true);
+                if (www != null && www.assetBundle)
+                {
+                    www.assetBundle.Unload(false);
+                }
                 if (callback != null)
                 {
                     callback(filePath, null, null, exception.ToString());
@@ -341,7 +349,7 @@ namespace Init.Update
                     if (callback != null)
                     {
                         // Throws when the bundle's main asset is not a TextAsset, and the catch
-                        // reports it to the callback.
+                        // unloads the bundle and reports it to the callback.
                         callback(filePath, (www.assetBundle.mainAsset as TextAsset).text, string.Empty);
                     }
                     www.assetBundle.Unload(false);
@@ -359,6 +367,10 @@ namespace Init.Update
             catch (Exception exception)
             {
                 GameLoader.DriverLogger.Error(string.Format("文件:{0} LoadText [Fail],reason:{1}", filePath, exception.Message), true);
+                if (www != null && www.assetBundle)
+                {
+                    www.assetBundle.Unload(false);
+                }
                 if (callback != null)
                 {
                     callback(filePath, null, exception.Message);
@@ -377,14 +389,14 @@ namespace Init.Update
             {
                 AssetBundleCreateRequest abCreateRequest = AssetBundle.LoadFromMemoryAsync(assetBytes);
                 yield return abCreateRequest;
-                // After the yield the request has completed, so this is normally true; a failed
-                // load gives a null assetBundle and throws here.
-                if (abCreateRequest.isDone)
+                // A failed load gives a null assetBundle, and the callback then receives null.
+                if (abCreateRequest.isDone && abCreateRequest.assetBundle)
                 {
                     if (callback != null)
                     {
                         callback(filePath, abCreateRequest.assetBundle.mainAsset as Texture2D);
                     }
+                    abCreateRequest.assetBundle.Unload(false);
                 }
                 else if (callback != null)
                 {

@@ -236,7 +236,7 @@ namespace Init.Update
             if (string.IsNullOrEmpty(platformXml))
             {
                 DriverLogger.Error(string.Format("下载文件:{0} 内容为空[Fail]", url), true);
-                _loadPlatformCfgFailed = true;
+                _loadPlatformCfgFailed = Application.internetReachability == NetworkReachability.NotReachable;
                 confirmBox.Show(Driver.langList[19] + "(E0003)", onPlatformCfgExit, Driver.langList[6], Driver.langList[7], true);
             }
             else
@@ -348,7 +348,7 @@ namespace Init.Update
             {
                 SendLoadCfgError(url, errorMsg);
                 DriverLogger.Error(string.Format("下载文件:{0} 内容为空[Fail]", url), true);
-                _loadCfgFailed = true;
+                _loadCfgFailed = Application.internetReachability == NetworkReachability.NotReachable;
                 confirmBox.Show(Driver.langList[19] + "(E0003)", onCfgExit, Driver.langList[6], Driver.langList[7], true);
             }
         }
@@ -409,12 +409,12 @@ namespace Init.Update
             if (!string.IsNullOrEmpty(content))
             {
                 SetLangList(content);
+                if (File.Exists(Driver.langUrl))
+                {
+                    File.Delete(Driver.langUrl);
+                }
+                GameLoader.IO.FileUtils.WriterFile(Driver.langUrl, content);
             }
-            if (File.Exists(Driver.langUrl))
-            {
-                File.Delete(Driver.langUrl);
-            }
-            GameLoader.IO.FileUtils.WriterFile(Driver.langUrl, content);
             LoadProgram();
         }
 
@@ -772,12 +772,12 @@ namespace Init.Update
                                 switch (cfgType)
                                 {
                                     case CfgFailedType.Platform:
-                                        _loadPlatformCfgFailed = true;
+                                        _loadPlatformCfgFailed = Application.internetReachability == NetworkReachability.NotReachable;
                                         if (!platformFailed)
                                             platformFailed = true; ;
                                         break;
                                     case CfgFailedType.Cfg:
-                                        _loadCfgFailed = true;
+                                        _loadCfgFailed = Application.internetReachability == NetworkReachability.NotReachable;
                                         if (!cfgFailed)
                                             cfgFailed = true;
                                         break;
@@ -790,6 +790,10 @@ namespace Init.Update
                                 if (defeated != null)
                                 {
                                     confirmBox.Show(Driver.langList[5] + "(C0001)", defeated, Driver.langList[6], Driver.langList[7], true);        //点击重试 关闭
+                                }
+                                else if (success != null)
+                                {
+                                    success(url2, content2, errorMsg2);
                                 }
                             }
                             else
