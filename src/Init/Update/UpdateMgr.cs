@@ -3,7 +3,6 @@ using GameLoader;
 using GameLoader.IO;
 using XMLParser;
 using UnityEngine;
-using System.Collections;
 using System.IO;
 using Default;
 
@@ -285,7 +284,7 @@ namespace Init.Update
 
                 if (node != null)
                 {
-                    cfgUrl = (node as Hashtable)["_text"] as string;
+                    cfgUrl = node["_text"] as string;
                 }
                 DriverLogger.Info("动态获取平台环境:" + platfromName + "-----------------" + cfgUrl, true);
                 doc = null;
@@ -339,7 +338,7 @@ namespace Init.Update
                 XMLNode commonNode = cfgDoc.GetNode("root>0>parent>0");
                 XMLNode tipNode = cfgDoc.GetNode("root>0>floatNotice>0");
 
-                commonUrl = (commonNode as Hashtable)["_text"] as string;
+                commonUrl = commonNode["_text"] as string;
 
                 LoadCommon(commonUrl);
                 cfgDoc = null;
@@ -459,11 +458,11 @@ namespace Init.Update
                 LoadLocalVersionInfo();
 
                 XMLNode mdNode = _commonXmlDoc.GetNode("root>0>langMD5>0");
-                if (mdNode != null && !object.Equals((mdNode as Hashtable)["_text"], Driver.systemLanguageContentMD5))
+                if (mdNode != null && !object.Equals(mdNode["_text"], Driver.systemLanguageContentMD5))
                 {
                     DriverLogger.Info("本地多语言信息需要更新", true);
                     XMLNode mdUrlNode = _commonXmlDoc.GetNode("root>0>langUrl>0");
-                    LoadLangUrl(((Hashtable)mdUrlNode)["_text"] as string);
+                    LoadLangUrl(mdUrlNode["_text"] as string);
                 }
                 else
                 {
@@ -496,12 +495,12 @@ namespace Init.Update
             if (_commonXmlDoc == null)
                 return;
             XMLNode versonN = versionDoc.GetNode("config>0>ProgramVersion>0");
-            XMLNode urlnodes = _commonXmlDoc.GetNode("root>0>V" + (versonN as Hashtable)["_text"] + ">0");
-            if (urlnodes != null && !string.IsNullOrEmpty((urlnodes as Hashtable)["_text"] as string))
+            XMLNode urlnodes = _commonXmlDoc.GetNode("root>0>V" + versonN["_text"] + ">0");
+            if (urlnodes != null && !string.IsNullOrEmpty(urlnodes["_text"] as string))
             {
-                DriverLogger.Info(string.Format("本地版本:V{0} 对应的commmon文件下载地址:{1}", (versonN as Hashtable)["_text"], (urlnodes as Hashtable)["_text"]), true);
+                DriverLogger.Info(string.Format("本地版本:V{0} 对应的commmon文件下载地址:{1}", versonN["_text"], urlnodes["_text"]), true);
                 beginTime = Environment.TickCount;
-                commonUrl = (urlnodes as Hashtable)["_text"] as string;
+                commonUrl = urlnodes["_text"] as string;
                 DownloadCdnResources(commonUrl, onCommonLoaded1, onCommonExit1, CfgFailedType.None, DownloadResType.Common);
                 _commonXmlDoc = null;
             }
@@ -558,20 +557,20 @@ namespace Init.Update
             XMLNode uploadLogUrlNode = xmlDoc.GetNode("root>0>UploadLogUrl>0");
             XMLNode needUploadLogNode = xmlDoc.GetNode("root>0>NeedUploadLog>0");
 
-            gameLoaderUrl = (loaderUrl as Hashtable)["_text"] as string;
-            gameLoaderMd5 = (gameLoaderMd5Node as Hashtable)["_text"] as string;
-            serverGameLoaderVersion = (gameLoaderVersion as Hashtable)["_text"] as string;
-            serverProgressBarBgVersion = (progressBarBgVersion as Hashtable)["_text"] as string;
-            isCheckGameLoadermd5 = isCheckGameLoaderMd5 != null && ((isCheckGameLoaderMd5 as Hashtable)["_text"] as string).Equals("1");
+            gameLoaderUrl = loaderUrl["_text"] as string;
+            gameLoaderMd5 = gameLoaderMd5Node["_text"] as string;
+            serverGameLoaderVersion = gameLoaderVersion["_text"] as string;
+            serverProgressBarBgVersion = progressBarBgVersion["_text"] as string;
+            isCheckGameLoadermd5 = isCheckGameLoaderMd5 != null && (isCheckGameLoaderMd5["_text"] as string).Equals("1");
 
             if (uploadLogUrlNode != null)
             {
-                LogUploader.GetInstance().UploadLogUrl = (uploadLogUrlNode as Hashtable)["_text"] as string;
+                LogUploader.GetInstance().UploadLogUrl = uploadLogUrlNode["_text"] as string;
             }
-            LogUploader.GetInstance().NeedUploadLog = needUploadLogNode != null && ((needUploadLogNode as Hashtable)["_text"] as string).Equals("1");
+            LogUploader.GetInstance().NeedUploadLog = needUploadLogNode != null && (needUploadLogNode["_text"] as string).Equals("1");
 
-            DriverLogger.Info(string.Format("[UpdateMgr] Server ProgramVersion:{0}", (programVersion as Hashtable)["_text"]), true);
-            DriverLogger.Info(string.Format("[UpdateMgr] Server ResourceVersion:{0}", (resourceVersion as Hashtable)["_text"]), true);
+            DriverLogger.Info(string.Format("[UpdateMgr] Server ProgramVersion:{0}", programVersion["_text"]), true);
+            DriverLogger.Info(string.Format("[UpdateMgr] Server ResourceVersion:{0}", resourceVersion["_text"]), true);
             DriverLogger.Info(string.Format("[UpdateMgr] Server GameLoaderVersion:{0}", serverGameLoaderVersion), true);
             DriverLogger.Info(string.Format("[UpdateMgr] Server ProgressBarBgVersion:{0}", serverProgressBarBgVersion), true);
             DriverLogger.Info(string.Format("[UpdateMgr] Server isCheckGameLoadermd5:{0}", isCheckGameLoadermd5), true);
@@ -624,12 +623,12 @@ namespace Init.Update
             //终端版本号
             localGameLoaderVersionNode = versionDoc.GetNode("config>0>GameLoaderVersion>0");
             XMLNode progressbarbgVersionNode = versionDoc.GetNode("config>0>ProgressBarBgVersion>0");
-            string localGameLoaderVersion = (this.localGameLoaderVersionNode as Hashtable)["_text"] as string;
+            string localGameLoaderVersion = this.localGameLoaderVersionNode["_text"] as string;
 
-            DriverLogger.Info(string.Format("[UpdateMgr] Local ProgramVersion:{0}", (versonN as Hashtable)["_text"]), true);
-            DriverLogger.Info(string.Format("[UpdateMgr] Local ResourceVersion:{0}", (resourceversonN as Hashtable)["_text"]), true);
+            DriverLogger.Info(string.Format("[UpdateMgr] Local ProgramVersion:{0}", versonN["_text"]), true);
+            DriverLogger.Info(string.Format("[UpdateMgr] Local ResourceVersion:{0}", resourceversonN["_text"]), true);
             DriverLogger.Info(string.Format("[UpdateMgr] Local GameLoaderVersion:{0}", localGameLoaderVersion), true);
-            DriverLogger.Info(string.Format("[UpdateMgr] Local ProgressBarBgVersion:{0}", (progressbarbgVersionNode as Hashtable)["_text"]), true);
+            DriverLogger.Info(string.Format("[UpdateMgr] Local ProgressBarBgVersion:{0}", progressbarbgVersionNode["_text"]), true);
 
             string[] gameLoaderVersionArray = serverGameLoaderVersion.Split('.');
             string[] localVersionArray = localGameLoaderVersion.Split('.');
@@ -706,11 +705,11 @@ namespace Init.Update
                 if (localGameLoaderVersionNode == null)
                 {//当前versionInfo.xml里的逻辑代码版本号，如果为空
                     localGameLoaderVersionNode = new XMLNode();
-                    ((Hashtable)localGameLoaderVersionNode)["_name"] = "GameLoaderVersion";
+                    localGameLoaderVersionNode["_name"] = "GameLoaderVersion";
                     XMLNodeList parentNodes = versionDoc.GetNodeList("config");
                     parentNodes.Push(localGameLoaderVersionNode);
                 }
-                ((Hashtable)localGameLoaderVersionNode)["_text"] = serverGameLoaderVersion;     //更新当前线上的逻辑代码版本号
+                localGameLoaderVersionNode["_text"] = serverGameLoaderVersion;     //更新当前线上的逻辑代码版本号
 
                 //备份本地versionInfo.xml文件
                 if (File.Exists(versionInfoOutputPath))
@@ -774,7 +773,7 @@ namespace Init.Update
                                     case CfgFailedType.Platform:
                                         _loadPlatformCfgFailed = Application.internetReachability == NetworkReachability.NotReachable;
                                         if (!platformFailed)
-                                            platformFailed = true; ;
+                                            platformFailed = true;
                                         break;
                                     case CfgFailedType.Cfg:
                                         _loadCfgFailed = Application.internetReachability == NetworkReachability.NotReachable;
