@@ -13,7 +13,7 @@ namespace Init.Update
         static public string GAME_CFG = string.Empty;
         string pathPrefex = Application.persistentDataPath + "/RuntimeResource/Config/{0}";
         int beginTime;
-        int beginTime1;
+        int cdnBeginTime;
         System.Action callback;
         string cfgUrl;
         string commonUrl;
@@ -178,11 +178,11 @@ namespace Init.Update
                     DriverLogger.Info("SD卡目录加载" + assetsName + ".xml", true);
                 }
                 XMLNode xmlDoc = XMLLoader.Parse(content);
-                XMLNode node1 = xmlDoc.GetNode("config>0>cfg>0");
+                XMLNode cfgNode = xmlDoc.GetNode("config>0>cfg>0");
                 string useplatformflag = string.Empty;
-                copyNode = node1;
-                XMLNode node2 = xmlDoc.GetNode("config>0>useplatformflag>0");
-                useplatformflag = node2.GetValue("@is_use_platform_url");
+                copyNode = cfgNode;
+                XMLNode platformFlagNode = xmlDoc.GetNode("config>0>useplatformflag>0");
+                useplatformflag = platformFlagNode.GetValue("@is_use_platform_url");
                 DriverLogger.Info("is_use_platform_url-----------" + useplatformflag, true);
                 if (useplatformflag == "1" && IsUseLoadLocalSystemConfig == false)
                 {
@@ -193,7 +193,7 @@ namespace Init.Update
                     return;
                 }
                 if (string.IsNullOrEmpty(cfgUrl))
-                    cfgUrl = node1.GetValue("@url");
+                    cfgUrl = cfgNode.GetValue("@url");
                 DriverLogger.Info(string.Format("文件:{0}载入[OK],cost:{1}ms", assetsName, Environment.TickCount - beginTime), true);
 
                 progressBar.UpdateProgress(0.02f);
@@ -247,10 +247,10 @@ namespace Init.Update
 
         private void LoadPlatformConfig()
         {
-            AndroidJavaClass GetGameChannelID1 = new AndroidJavaClass("com.quavelix.utils.Config");
-            string platfromName = GetGameChannelID1.GetStatic<string>("platformName");
-            string fngameId = GetGameChannelID1.GetStatic<string>("fnGameId");
-            string channeldId = GetGameChannelID1.GetStatic<string>("pfChannel");       //渠道id
+            AndroidJavaClass configClass = new AndroidJavaClass("com.quavelix.utils.Config");
+            string platfromName = configClass.GetStatic<string>("platformName");
+            string fngameId = configClass.GetStatic<string>("fnGameId");
+            string channeldId = configClass.GetStatic<string>("pfChannel");       //渠道id
             DriverLogger.Info("获取平台名称:" + platfromName, true);
             if (!string.IsNullOrEmpty(platformXml))
             {
@@ -501,7 +501,7 @@ namespace Init.Update
                 DriverLogger.Info(string.Format("本地版本:V{0} 对应的commmon文件下载地址:{1}", versonN["_text"], urlnodes["_text"]), true);
                 beginTime = Environment.TickCount;
                 commonUrl = urlnodes["_text"] as string;
-                DownloadCdnResources(commonUrl, onCommonLoaded1, onCommonExit1, CfgFailedType.None, DownloadResType.Common);
+                DownloadCdnResources(commonUrl, onVersionCommonLoaded, onVersionCommonExit, CfgFailedType.None, DownloadResType.Common);
                 _commonXmlDoc = null;
             }
             else
@@ -513,7 +513,7 @@ namespace Init.Update
             }
         }
 
-        private void onCommonLoaded1(string url, string content, string errorMsg)
+        private void onVersionCommonLoaded(string url, string content, string errorMsg)
         {
             DriverLogger.Info(string.Format("下载文件:{0}[OK] cost:{1}ms", url, Environment.TickCount - beginTime), true);
             commonXml = content;
@@ -529,15 +529,15 @@ namespace Init.Update
             {
                 SendLoadCommonError(url, errorMsg);
                 DriverLogger.Error(string.Format("下载文件:{0} 内容为空[Fail]", url), true);
-                confirmBox.Show(Driver.langList[19] + "(E00041)", onCommonExit1, Driver.langList[6], Driver.langList[7], true);
+                confirmBox.Show(Driver.langList[19] + "(E00041)", onVersionCommonExit, Driver.langList[6], Driver.langList[7], true);
             }
         }
 
-        private void onCommonExit1(bool result)
+        private void onVersionCommonExit(bool result)
         {
             if (result)
             {
-                DownloadCdnResources(commonUrl, onCommonLoaded1, onCommonExit1, CfgFailedType.None, DownloadResType.Common);
+                DownloadCdnResources(commonUrl, onVersionCommonLoaded, onVersionCommonExit, CfgFailedType.None, DownloadResType.Common);
             }
             else
             {
@@ -751,20 +751,20 @@ namespace Init.Update
             DriverLogger.Info(string.Format("[UpdateMgr.DownloadCdnResources()]: 准备下载CDN文件:{0} [Start]", curCDNUrl), true);
             if (Driver.openCDNBak)
             {
-                beginTime1 = Environment.TickCount;
+                cdnBeginTime = Environment.TickCount;
                 HttpWrappr.instance.LoadConfigContent(curCDNUrl, (url1, content1, errorMsg1) =>
                 {
                     if (string.IsNullOrEmpty(content1))
                     {
-                        beginTime1 = Environment.TickCount;
+                        cdnBeginTime = Environment.TickCount;
                         string bakUrl = GetBakUrl(url1);
-                        DriverLogger.Error(string.Format("[UpdateMgr.DownloadCdnResources()] : 主域名下载文件:{0} 内容为空[Fail],cost:{1}, 启动备用cdn域名下载,url={2}", url1, Environment.TickCount - beginTime1, bakUrl), true);
+                        DriverLogger.Error(string.Format("[UpdateMgr.DownloadCdnResources()] : 主域名下载文件:{0} 内容为空[Fail],cost:{1}, 启动备用cdn域名下载,url={2}", url1, Environment.TickCount - cdnBeginTime, bakUrl), true);
                         SendErrorCodeByType(resType, false, url1, errorMsg1, cfgType);
                         HttpWrappr.instance.LoadConfigContent(bakUrl, (url2, content2, errorMsg2) =>
                         {
                             if (string.IsNullOrEmpty(content2))
                             {
-                                DriverLogger.Error(string.Format("[UpdateMgr.DownloadCdnResources()] : 备用域名下载文件:{0} 内容为空[Fail],cost:{1} ", url2, (Environment.TickCount - beginTime1)), true);
+                                DriverLogger.Error(string.Format("[UpdateMgr.DownloadCdnResources()] : 备用域名下载文件:{0} 内容为空[Fail],cost:{1} ", url2, (Environment.TickCount - cdnBeginTime)), true);
 
                                 SendErrorCodeByType(resType, true, url2, errorMsg2, cfgType);
 
@@ -797,7 +797,7 @@ namespace Init.Update
                             }
                             else
                             {
-                                DriverLogger.Info(string.Format("[UpdateMgr.DownloadCdnResources()] : 备用域名下载CDN文件:{0}[OK],cost:{1}ms", url2, Environment.TickCount - beginTime1), true);
+                                DriverLogger.Info(string.Format("[UpdateMgr.DownloadCdnResources()] : 备用域名下载CDN文件:{0}[OK],cost:{1}ms", url2, Environment.TickCount - cdnBeginTime), true);
                                 if (success != null)
                                 {
                                     success(url2, content2, errorMsg2);
@@ -807,7 +807,7 @@ namespace Init.Update
                     }
                     else
                     {
-                        DriverLogger.Info(string.Format("[UpdateMgr.DownloadCdnResources()] : 下载主域名CDN文件:{0}[OK],cost:{1}ms", url1, Environment.TickCount - beginTime1), true);
+                        DriverLogger.Info(string.Format("[UpdateMgr.DownloadCdnResources()] : 下载主域名CDN文件:{0}[OK],cost:{1}ms", url1, Environment.TickCount - cdnBeginTime), true);
                         if (success != null)
                         {
                             success(url1, content1, errorMsg1);
@@ -828,20 +828,20 @@ namespace Init.Update
             DriverLogger.Info(string.Format("[UpdateMgr.DownloadCdnResources2Bytes()]: 准备下载CDN文件:{0} [Start]", curCDNUrl), true);
             if (Driver.openCDNBak)
             {
-                beginTime1 = Environment.TickCount;
+                cdnBeginTime = Environment.TickCount;
                 HttpWrappr.instance.LoadWwwData1(curCDNUrl, (url1, content1, msg1, errorMsg1) =>
                 {
                     if (!string.IsNullOrEmpty(errorMsg1))
                     {
-                        beginTime1 = Environment.TickCount;
+                        cdnBeginTime = Environment.TickCount;
                         string bakUrl = GetBakUrl(url1);
-                        DriverLogger.Error(string.Format("[UpdateMgr.DownloadCdnResources2Bytes()] : 主域名下载文件:{0} 内容为空[Fail],cost:{1}ms, 启动备用cdn域名下载,errorMsg1={2}", url1, (Environment.TickCount - beginTime1), errorMsg1), true);
+                        DriverLogger.Error(string.Format("[UpdateMgr.DownloadCdnResources2Bytes()] : 主域名下载文件:{0} 内容为空[Fail],cost:{1}ms, 启动备用cdn域名下载,errorMsg1={2}", url1, (Environment.TickCount - cdnBeginTime), errorMsg1), true);
                         SendErrorCodeByType(resType, false, url1, errorMsg1);
                         HttpWrappr.instance.LoadWwwData1(bakUrl, (url2, content2, msg2, errorMsg2) =>
                         {
                             if (!string.IsNullOrEmpty(errorMsg2))
                             {
-                                DriverLogger.Error(string.Format("[UpdateMgr.DownloadCdnResources2Bytes()] : 备用域名下载文件:{0} 内容为空[Fail],cost:{1}ms,errorMsg2={2}", url2, (Environment.TickCount - beginTime1), errorMsg2), true); //备用域名下载CDN文件空
+                                DriverLogger.Error(string.Format("[UpdateMgr.DownloadCdnResources2Bytes()] : 备用域名下载文件:{0} 内容为空[Fail],cost:{1}ms,errorMsg2={2}", url2, (Environment.TickCount - cdnBeginTime), errorMsg2), true); //备用域名下载CDN文件空
                                 SendErrorCodeByType(resType, true, url2, errorMsg2);
                                 if (defeated != null)
                                 {
@@ -850,14 +850,14 @@ namespace Init.Update
                             }
                             else
                             {
-                                DriverLogger.Info(string.Format("[UpdateMgr.DownloadCdnResources2Bytes()] : 备用域名下载CDN文件:{0}[OK],cost:{1}ms", url2, (Environment.TickCount - beginTime1)), true);
+                                DriverLogger.Info(string.Format("[UpdateMgr.DownloadCdnResources2Bytes()] : 备用域名下载CDN文件:{0}[OK],cost:{1}ms", url2, (Environment.TickCount - cdnBeginTime)), true);
                                 if (success != null) success(url2, content2, msg2);
                             }
                         }, false);
                     }
                     else
                     {
-                        DriverLogger.Info(string.Format("[UpdateMgr.DownloadCdnResources2Bytes()] : 下载主域名CDN文件:{0}[OK],cost:{1}ms", url1, (Environment.TickCount - beginTime1)), true);
+                        DriverLogger.Info(string.Format("[UpdateMgr.DownloadCdnResources2Bytes()] : 下载主域名CDN文件:{0}[OK],cost:{1}ms", url1, (Environment.TickCount - cdnBeginTime)), true);
                         if (success != null) success(url1, content1, msg1);
                     }
                 }, false);
