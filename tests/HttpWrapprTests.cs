@@ -46,12 +46,12 @@ public class HttpWrapprTests
             Assert.Equal("asset logic.bytes", Encoding.UTF8.GetString(bundle[0]));
             Assert.Equal(File.ReadAllBytes(Path.Combine(s.Cdn, "bundle.ab")), bundle[1]);
 
-            object[] plain = s.Wait<object[]>(done => HttpWrappr.instance.LoadWwwData1(plainUrl, (p, data, raw, error) => done(new object[] { data, raw, error }), false));
+            object[] plain = s.Wait<object[]>(done => HttpWrappr.instance.LoadWwwDataWithError(plainUrl, (p, data, raw, error) => done(new object[] { data, raw, error }), false));
             Assert.Equal(s.Read("cfg.xml"), Encoding.UTF8.GetString((byte[])plain[0]));
             Assert.Same(plain[0], plain[1]);
             Assert.Null(plain[2]);
 
-            string error = s.Wait<string>(done => HttpWrappr.instance.LoadWwwData1(plainUrl + ".missing", (p, data, raw, e) => done(e), false));
+            string error = s.Wait<string>(done => HttpWrappr.instance.LoadWwwDataWithError(plainUrl + ".missing", (p, data, raw, e) => done(e), false));
             Assert.StartsWith("404", error);
         }
     }

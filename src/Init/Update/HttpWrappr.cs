@@ -38,10 +38,10 @@ namespace Init.Update
             {
                 GC.Collect();
                 request = (HttpWebRequest) WebRequest.Create(url);
-                // Both timeouts are 0xbb8 milliseconds, which is 3000 ms, so a stalled connect or
-                // read gives up after three seconds.
-                request.Timeout = 0xbb8;
-                request.ReadWriteTimeout = 0xbb8;
+                // Both timeouts are in milliseconds, so a stalled connect or read gives up after
+                // three seconds.
+                request.Timeout = 3000;
+                request.ReadWriteTimeout = 3000;
                 // A null proxy skips proxy discovery and connects directly.
                 request.Proxy = null;
                 request.KeepAlive = false;
@@ -49,7 +49,7 @@ namespace Init.Update
                 stream = response.GetResponseStream();
                 memoryStream = new MemoryStream();
                 int count = 0;
-                byte[] buffer = new byte[0x1000];
+                byte[] buffer = new byte[4096];
                 // Read returns 0 only at end of stream, so the loop copies chunks of at most 4096
                 // bytes until the body is exhausted.
                 while ((count = stream.Read(buffer, 0, buffer.Length)) != 0)
@@ -200,7 +200,7 @@ namespace Init.Update
         /// Same as LoadBytes, but the fourth callback argument carries the WWW error text, or the
         /// exception text on a throw, and is null on success.
         /// </summary>
-        private System.Collections.IEnumerator LoadBytes1(string filePath, Action<string, byte[], byte[], string> callback, bool isBytes)
+        private System.Collections.IEnumerator LoadBytesWithError(string filePath, Action<string, byte[], byte[], string> callback, bool isBytes)
         {
             WWW www = new WWW(filePath);
             yield return www;
@@ -251,7 +251,7 @@ namespace Init.Update
             }
             catch (Exception exception)
             {
-                GameLoader.DriverLogger.Error(string.Format("Exception: 文件:{0} LoadBytes1 [Fail],reason:{1}", filePath, exception.Message), true);
+                GameLoader.DriverLogger.Error(string.Format("Exception: 文件:{0} LoadBytesWithError [Fail],reason:{1}", filePath, exception.Message), true);
                 if (www != null && www.assetBundle)
                 {
                     www.assetBundle.Unload(false);
@@ -446,9 +446,9 @@ namespace Init.Update
             this.driver.StartCoroutine(this.LoadBytes(filePath, callback, isBytes));
         }
 
-        public void LoadWwwData1(string filePath, Action<string, byte[], byte[], string> callback, bool isBytes)
+        public void LoadWwwDataWithError(string filePath, Action<string, byte[], byte[], string> callback, bool isBytes)
         {
-            this.driver.StartCoroutine(this.LoadBytes1(filePath, callback, isBytes));
+            this.driver.StartCoroutine(this.LoadBytesWithError(filePath, callback, isBytes));
         }
 
         public void LoadWwwDataForSpecial(string filePath, Action<string, byte[]> callback)

@@ -829,7 +829,7 @@ namespace Init.Update
             if (Driver.openCDNBak)
             {
                 cdnBeginTime = Environment.TickCount;
-                HttpWrappr.instance.LoadWwwData1(curCDNUrl, (url1, content1, msg1, errorMsg1) =>
+                HttpWrappr.instance.LoadWwwDataWithError(curCDNUrl, (url1, content1, msg1, errorMsg1) =>
                 {
                     if (!string.IsNullOrEmpty(errorMsg1))
                     {
@@ -837,7 +837,7 @@ namespace Init.Update
                         string bakUrl = GetBakUrl(url1);
                         DriverLogger.Error(string.Format("[UpdateMgr.DownloadCdnResources2Bytes()] : 主域名下载文件:{0} 内容为空[Fail],cost:{1}ms, 启动备用cdn域名下载,errorMsg1={2}", url1, (Environment.TickCount - cdnBeginTime), errorMsg1), true);
                         SendErrorCodeByType(resType, false, url1, errorMsg1);
-                        HttpWrappr.instance.LoadWwwData1(bakUrl, (url2, content2, msg2, errorMsg2) =>
+                        HttpWrappr.instance.LoadWwwDataWithError(bakUrl, (url2, content2, msg2, errorMsg2) =>
                         {
                             if (!string.IsNullOrEmpty(errorMsg2))
                             {
