@@ -52,7 +52,7 @@ namespace GameLoader
             string time = GetTimestamp().ToString();
             // The key, e.g. bytes {1, 22, 3}, becomes "1,22,3" and is used only inside the hash;
             // it is never sent as a field.
-            string key = LogUploader.PackArray(GetUploadNumber(), LIST_SPRITER);
+            string key = LogUploader.PackArray(GetUploadNumber(), LIST_SEPARATOR);
             // verify is the MD5 of serverId + force + time + key with no separators, e.g. "0" "1"
             // "1700000000" "1,22,3" gives "011700000000" followed by "1,22,3". The receiver must
             // join the fields in the same order.
@@ -97,18 +97,18 @@ namespace GameLoader
         /// Bytes are written as decimal numbers joined by the separator with no trailing one; an
         /// empty array gives "", and a null array throws in AddRange.
         /// </summary>
-        public static string PackArray(byte[] array, char listSpriter = ',')
+        public static string PackArray(byte[] array, char listSeparator = LIST_SEPARATOR)
         {
-            List<byte> enumerator = new List<byte>();
-            enumerator.AddRange(array);
-            if (enumerator.Count == 0)
+            List<byte> byteList = new List<byte>();
+            byteList.AddRange(array);
+            if (byteList.Count == 0)
             {
                 return string.Empty;
             }
             StringBuilder stringBuilder = new StringBuilder();
-            for (int i = 0; i < enumerator.Count; i++)
+            for (int i = 0; i < byteList.Count; i++)
             {
-                stringBuilder.AppendFormat("{0}{1}", enumerator[i], listSpriter);
+                stringBuilder.AppendFormat("{0}{1}", byteList[i], listSeparator);
             }
             // Removes the separator left after the last element; the empty case returned earlier,
             // so the builder is never empty here.
@@ -123,7 +123,7 @@ namespace GameLoader
             return stringBuilder.ToString();
         }
 
-        private const char LIST_SPRITER = ',';
+        private const char LIST_SEPARATOR = ',';
         private static LogUploader s_instance = null;
         public string UploadLogUrl;
         public bool NeedUploadLog = true;
