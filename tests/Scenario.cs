@@ -38,6 +38,7 @@ class Scenario : IDisposable
         }
         Driver.cdnName = Driver.cdnRandomName = "localhost:" + port + "/";
         Driver.cdnBakName = "localhost:" + bakPort + "/";
+        Driver.openCDNBak = true;
         cdn = mainUp ? new CdnServer(Cdn, port, "17,5,203,66") : null;
         bak = bakUp ? new CdnServer(Cdn, bakPort, "17,5,203,66") : null;
     }

@@ -103,7 +103,6 @@ public class UpdateTests
             Driver.openCDNBak = openCDNBak;
             s.Start();
             s.Run();
-            Driver.openCDNBak = true;
             Assert.Equal(saved, File.ReadAllText(Driver.langUrl));
             Assert.True(File.Exists(s.GameLoader));
         }
